@@ -13,7 +13,7 @@ namespace ChestMaster
             // exists.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.SystemAware);
+            // Application.SetHighDpiMode(HighDpiMode.SystemAware) exists only from .NET Core 3.0, not in net48.
         }
     }
 }

@@ -828,7 +828,7 @@ namespace ChestMaster
 
                 using var doc = JsonDocument.Parse(File.ReadAllText(settingsPath));
                 if (doc.RootElement.TryGetProperty("UploadDaysCount", out var n) && n.ValueKind == JsonValueKind.Number)
-                    return Math.Clamp(n.GetInt32(), 1, 365);
+                    return Math.Min(Math.Max(n.GetInt32(), 1), 365);
             }
             catch { }
             return def;
@@ -935,7 +935,7 @@ namespace ChestMaster
 
                     foreach (var kv in map)
                     {
-                        var ((avtor, date, type, clan), (sum, gos, batch)) = kv;
+                        var ((avtor, date, type, clan), (sum, gos, batch)) = (kv.Key, kv.Value);
                         var newRow = aggregated.NewRow();
                         newRow["avtor"] = avtor;
                         newRow["date"] = date;

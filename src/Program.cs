@@ -13,7 +13,7 @@ namespace ChestMaster
         [STAThread]
         static void Main()
         {
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+            // Application.SetHighDpiMode(HighDpiMode.PerMonitorV2) exists only from .NET Core 3.0, not in net48.
             ApplicationConfiguration.Initialize();
             // This runs before the first form is created, so everything built afterwards sees the
             // loaded configuration.

@@ -449,7 +449,7 @@ namespace ChestMaster.Forms
                     // while "a" becomes Value "a". A Values list with one entry therefore
                     // round-trips as a single Value.
                     if (valueOrList.Contains(","))
-                        metaItem.Values = valueOrList.Split(',', StringSplitOptions.RemoveEmptyEntries)
+                        metaItem.Values = valueOrList.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                                              .Select(s => s.Trim())
                                              .Where(s => s.Length > 0)
                                              .ToList();
@@ -863,6 +863,41 @@ namespace ChestMaster.Forms
             }
         }
 
+        /// <summary>
+        /// The serial number of the computer's disk through WMI, or an empty string where WMI
+        /// gives none (as under Mono). It is also written to Settings/serial.txt, where the
+        /// summary report reads the serial it sends.
+        /// </summary>
+        private string GetHddSerial()
+        {
+            string serial = "";
+            try
+            {
+                using var searcher = new System.Management.ManagementObjectSearcher("SELECT SerialNumber FROM Win32_PhysicalMedia");
+                foreach (System.Management.ManagementObject disk in searcher.Get())
+                {
+                    serial = disk["SerialNumber"]?.ToString()?.Trim() ?? "";
+                    if (serial.Length > 0) break;
+                }
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                if (serial.Length > 0)
+                {
+                    Directory.CreateDirectory(Path.Combine(Application.StartupPath, "Settings"));
+                    File.WriteAllText(Path.Combine(Application.StartupPath, "Settings", "serial.txt"), serial);
+                }
+            }
+            catch
+            {
+            }
+            return serial;
+        }
+
         private void CopyRequestUrlToClipboard()
         {
             // The serial is inserted into the query string exactly as read.
@@ -1086,7 +1121,7 @@ namespace ChestMaster.Forms
                     ? tol.GetDouble() : 0.12;
                 // Clamped before assignment so an out-of-range file value cannot throw. For
                 // example, 1.5 becomes 1.00 and 0 becomes 0.01.
-                numTolerance.Value = (decimal)Math.Clamp(tolDouble, 0.01, 1.00);
+                numTolerance.Value = (decimal)Math.Min(Math.Max(tolDouble, 0.01), 1.00);
 
                 // GetInt32 throws on a fractional number such as 2.5. Control then jumps to the
                 // catch, and the groups grid keeps whatever it held before.
@@ -1094,13 +1129,13 @@ namespace ChestMaster.Forms
                     ? blur.GetInt32() : 0;
                 // A value outside the range is clamped. For example, 25 becomes 10 and -3 becomes
                 // 0.
-                numBlur.Value = (decimal)Math.Clamp(blurInt, 0, 10);
+                numBlur.Value = (decimal)Math.Min(Math.Max(blurInt, 0), 10);
 
                 // When the key is missing, sharpening falls back to 0.0. The 0.2 default is used
                 // only when the whole file is absent.
                 double sharpenDouble = (root.TryGetProperty("SharpenStrength", out var sharpen) && sharpen.ValueKind == JsonValueKind.Number)
                     ? sharpen.GetDouble() : 0.0;
-                numSharpen.Value = (decimal)Math.Clamp(sharpenDouble, 0.0, 2.0);
+                numSharpen.Value = (decimal)Math.Min(Math.Max(sharpenDouble, 0.0), 2.0);
 
                 // Считываем Groups в DataGridView
                 dgvColorGroups.Rows.Clear();
@@ -1415,7 +1450,7 @@ namespace ChestMaster.Forms
                     // A file that does not parse as an integer leaves the control at its Minimum
                     // of 0.
                     if (int.TryParse(val, out int y))
-                        numPostClick.Value = Math.Clamp(y, 50, 5000);
+                        numPostClick.Value = Math.Min(Math.Max(y, 50), 5000);
                 }
 
                 // 2. Время удержания клика (clicktime.txt)
@@ -1423,7 +1458,7 @@ namespace ChestMaster.Forms
                 {
                     string val = File.ReadAllText(clickPath).Trim();
                     if (int.TryParse(val, out int z))
-                        numClickPress.Value = Math.Clamp(z, 50, 2000);
+                        numClickPress.Value = Math.Min(Math.Max(z, 50), 2000);
                 }
 
                 // 3. Остальные настройки берутся из config.json
@@ -1486,7 +1521,7 @@ namespace ChestMaster.Forms
                     int uploadDays = 7;
                     if (root.TryGetProperty("UploadDaysCount", out var updProp) && updProp.ValueKind == JsonValueKind.Number)
                     {
-                        uploadDays = Math.Clamp(updProp.GetInt32(), 1, 365);
+                        uploadDays = Math.Min(Math.Max(updProp.GetInt32(), 1), 365);
                     }
                     numUploadDays.Value = uploadDays;
 
