@@ -280,7 +280,7 @@ namespace ChestMaster
                                     if (chestType != null)
                                     {
                                         // 🔹 ПОДМЕНА при вставке в сводную
-                                        string avtorToWrite = ResolveAvtorRepresentative(conn, user, date, chestType, Form1.CurrentClan.Id);
+                                        string avtorToWrite = ResolveAvtorRepresentative(conn, user, date, chestType, Form1.CurrentClan.Id, tx);
 
                                         pAvtor.Value = avtorToWrite;
                                         pDate.Value = date;

@@ -399,7 +399,7 @@ namespace ChestMaster
         /// если такое имя уже есть (сравнение по нормализованному ключу).
         /// Если не нашли — возвращает входное.
         /// </summary>
-        internal static string ResolveAvtorRepresentative(SqliteConnection connection, string avtorRaw, string date, string chestType, int clanId)
+        internal static string ResolveAvtorRepresentative(SqliteConnection connection, string avtorRaw, string date, string chestType, int clanId, SqliteTransaction? transaction = null)
         {
             try
             {
@@ -407,7 +407,7 @@ namespace ChestMaster
                 using (var cmd = new Microsoft.Data.Sqlite.SqliteCommand(@"
                     SELECT avtor
                     FROM player_chests
-                    WHERE date = @d AND chest_type = @t AND clan_id = @c;", connection))
+                    WHERE date = @d AND chest_type = @t AND clan_id = @c;", connection, transaction))
                 {
                     cmd.Parameters.AddWithValue("@d", date);
                     cmd.Parameters.AddWithValue("@t", chestType);
@@ -522,7 +522,7 @@ namespace ChestMaster
                         if (string.IsNullOrEmpty(batch)) batch = currentBatchId;
 
                         // 🔹 ПОДМЕНА: если аналогичный автор уже есть в таблице — используем его написание
-                        string avtorToWrite = ResolveAvtorRepresentative(conn, avtor, datev, type, clanId);
+                        string avtorToWrite = ResolveAvtorRepresentative(conn, avtor, datev, type, clanId, tx);
 
                         pAvtor.Value = avtorToWrite;
                         pDate.Value = datev;
@@ -551,13 +551,13 @@ namespace ChestMaster
                 }
                 // ------------- /СВОДНАЯ: UPSERT ------------------------------------------
 
+                // убедимся, что схема есть (до транзакции: команды схемы идут без неё)
+                if (tableName == "player_chests_archive") EnsureArchiveSchema(conn);
+
                 using (var transaction = conn.BeginTransaction())
                 {
                     if (tableName == "player_chests_archive")
                     {
-                        // убедимся, что схема есть
-                        EnsureArchiveSchema(conn);
-
                         // 1) Удаляем по Deleted-ключу
                         foreach (DataRow row in dt.Rows)
                         {
@@ -620,7 +620,7 @@ namespace ChestMaster
                             string arch = row.Table.Columns.Contains("archived_at") ? (row["archived_at"]?.ToString() ?? "") : "";
 
                             // 🔹 ПОДМЕНА по авторству (как в сводной)
-                            string avtorToWrite = ResolveAvtorRepresentative(conn, avtor, datev, type, clanId);
+                            string avtorToWrite = ResolveAvtorRepresentative(conn, avtor, datev, type, clanId, transaction);
 
                             pAvtor.Value = avtorToWrite;
                             pDate.Value = datev;

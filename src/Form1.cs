@@ -104,7 +104,7 @@ namespace ChestMaster
                     MonthNumber     INTEGER,
                     week            INTEGER,
                     FirstDay        INTEGER,
-                    synced          INTEGER NOT NULL DEFAULT 0,
+                    synced          INTEGER DEFAULT 0,
                     insert_date     TIMESTAMP DEFAULT CURRENT_TIMESTAMP
                 );", connection))
             {
