@@ -160,6 +160,20 @@ namespace ChestMaster.Tests
             throw new MissingFieldException(target.GetType().Name, name);
         }
 
+        public static void SetField(object target, string name, object value) =>
+            target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+
+        /// <summary>The stand-in for the game's gift screen, built by stubs/setup.sh.</summary>
+        public static string GiftScreen
+        {
+            get
+            {
+                var dir = new DirectoryInfo(Paths.BaseDir);
+                while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
+                return Path.Combine(dir.FullName, "stubs", "game", "GiftScreen.exe");
+            }
+        }
+
         public static object Call(object target, string name, params object[] args)
         {
             var m = target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
