@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using ChestMaster.Forms;
 using ChestMaster.Models;
+using ChestMaster.Services;
 using Xunit;
 
 namespace ChestMaster.Tests
@@ -46,6 +47,30 @@ namespace ChestMaster.Tests
                 finally
                 {
                     ((Process)Ui.Field(main, "gameProcess")).Kill();
+                }
+            });
+        }
+
+        [Fact]
+        public void EnglishChosenInTheSettingsShowsAfterARestart()
+        {
+            Ui.Run(ui =>
+            {
+                Ui.FreshSettings("{\"Language\": \"en\"}");
+                L.Load(ConfigLoader.LoadAppConfig().Language);
+                try
+                {
+                    var manager = new DatabaseManagerForm();
+                    var settings = new SettingsForm();
+                    Assert.Equal("Database manager|Logs|Synonyms|Summary table|Archive|Move to summary →",
+                        manager.Text + "|" + string.Join("|", Ui.All(manager).OfType<TabControl>().Single().TabPages.Cast<TabPage>().Select(p => p.Text))
+                        + "|" + Ui.All(manager).OfType<Button>().First(b => b.Text.StartsWith("Move")).Text);
+                    Assert.Equal("Settings|Clan settings|Chests and points|Program settings|Image processing",
+                        settings.Text + "|" + string.Join("|", Ui.All(settings).OfType<TabControl>().Single().TabPages.Cast<TabPage>().Select(p => p.Text)));
+                }
+                finally
+                {
+                    L.Load("ru");
                 }
             });
         }
