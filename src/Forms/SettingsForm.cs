@@ -1105,8 +1105,8 @@ namespace ChestMaster.Forms
                 numSharpen.Value = 0.2M;
                 dgvColorGroups.Rows.Clear();
 
-                dgvColorGroups.Rows.Add("#000000", "#2a1b0a, #3b2712, #4a341d, #5c4228, #6b5033, #7a5d3e, #8b6a49, #20150a, #302010");
-                dgvColorGroups.Rows.Add("#FFFFFF", "#f5ebd6, #eee1c5, #e2cfaa, #d8bf95, #cdb281, #c2a46e");
+                foreach (var group in ColorReplacement.DefaultGroups)
+                    dgvColorGroups.Rows.Add(group.To, group.From);
                 return;
             }
 

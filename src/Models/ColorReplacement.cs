@@ -22,6 +22,16 @@ namespace ChestMaster.Models
             public List<Color> From = new();
         }
 
+        /// <summary>
+        /// The colour groups (To, then the From colours) the settings tab shows while
+        /// color_replace.json is missing, and so the ones used then.
+        /// </summary>
+        internal static readonly (string To, string From)[] DefaultGroups =
+        {
+            ("#000000", "#2a1b0a, #3b2712, #4a341d, #5c4228, #6b5033, #7a5d3e, #8b6a49, #20150a, #302010"),
+            ("#FFFFFF", "#f5ebd6, #eee1c5, #e2cfaa, #d8bf95, #cdb281, #c2a46e")
+        };
+
         public static void Apply(Bitmap bitmap)
         {
             // The settings window shows full processing switched on while there is no config.json.
@@ -31,11 +41,9 @@ namespace ChestMaster.Models
             // Defaults the settings tab shows while the file is missing.
             double tolerance = 0.12, sharpen = 0.2;
             int blur = 0;
-            var groups = new List<Group>
-            {
-                NewGroup("#000000", "#2a1b0a", "#3b2712", "#4a341d", "#5c4228", "#6b5033", "#7a5d3e", "#8b6a49", "#20150a", "#302010"),
-                NewGroup("#FFFFFF", "#f5ebd6", "#eee1c5", "#e2cfaa", "#d8bf95", "#cdb281", "#c2a46e")
-            };
+            var groups = DefaultGroups
+                .Select(g => NewGroup(g.To, g.From.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)))
+                .ToList();
 
             try
             {
