@@ -92,9 +92,9 @@ namespace ChestMaster.Models
             foreach (var rule in _rules)
             {
                 bool matchTypeOrSrc = false;
-                // A rule without Level matches any level; a rule with Level 5 matches only level
-                // 5.
-                bool matchLevel = !rule.Level.HasValue || rule.Level.Value == level;
+                // A rule without Level (or with Level 0) matches any level; a rule with Level 5
+                // matches only level 5.
+                bool matchLevel = !rule.Level.HasValue || rule.Level.Value == 0 || rule.Level.Value == level;
 
                 // Сопоставляем Field
                 if (rule.Field.Equals("GIFTTYPE", StringComparison.OrdinalIgnoreCase))

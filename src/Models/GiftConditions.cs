@@ -27,8 +27,8 @@ namespace ChestMaster.Models
     }
 
     /// <summary>
-    /// Level here is a plain int, so a rule without a level reads as 0, unlike the nullable Level
-    /// used for matching.
+    /// Level here is a plain int, so a rule without a level reads as 0, which matching treats
+    /// as "any level", like a missing Level.
     /// </summary>
     public class GiftMetadataItem
     {

@@ -1,4 +1,6 @@
 using System.Data;
+using System.Reflection;
+using System.Text.Json;
 using ChestMaster.Models;
 using Xunit;
 
@@ -37,6 +39,10 @@ namespace ChestMaster.Tests
             Ui.Run(ui =>
             {
                 Ui.FreshSettings();
+                // As the chests tab saves them: rules without a level get "Level": 0 (any level).
+                var conditions = Path.Combine(Paths.SettingsDir, "gift_conditions.json");
+                File.WriteAllText(conditions, JsonSerializer.Serialize(JsonSerializer.Deserialize<GiftConditions>(File.ReadAllText(conditions))));
+                typeof(GiftCondition).GetMethod("LoadRules", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
                 Form1.CurrentClan = new ClanData { Id = 7, GOS = 3 };
                 Db.Log("Редкий сундук", "ALEX", "Лес", 20);
                 Db.Log("Сундук Склепа", "BORIS", "Склеп", 15);
@@ -44,7 +50,7 @@ namespace ChestMaster.Tests
                 Db.Log("Золотой сундук", "BORIS", "Кузница", 10);
                 Db.Log("Сундук", "CLARA", "Лес", 1);
                 Db.Exec("UPDATE gift_log_local SET synced = 1 WHERE GIFTAUTHOR = 'CLARA'");
-                Db.Log("Сундук", "CLARA", "Склеп", 3, "2026-01-06 10:00:00");
+                Db.Log("Сундук", "CLARA", "Склеп", 20, "2026-01-06 10:00:00");
                 Db.Chest("player_chests", "Boris", "2026-01-05", "Склеп_15", 1, 7);
                 var form = new DatabaseManagerForm();
 
