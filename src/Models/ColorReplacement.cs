@@ -105,7 +105,8 @@ namespace ChestMaster.Models
             return group;
         }
 
-        private static Color? ParseColor(string text)
+        /// <summary>An HTML colour such as #2B5A27, or null where the text is none.</summary>
+        internal static Color? ParseColor(string text)
         {
             try { return ColorTranslator.FromHtml((text ?? "").Trim()); }
             catch { return null; }
