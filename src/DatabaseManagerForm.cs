@@ -23,10 +23,9 @@ namespace ChestMaster
         private DataGridView gridArchive;
         private ProgressBar progressBar;
         /// <summary>
-        /// This path is relative to the current working directory, unlike config.json, which is
-        /// resolved against the application base directory.
+        /// Settings/chests.db beside the program, like config.json, whatever the working directory.
         /// </summary>
-        private string dbPath = "Settings/chests.db";
+        private string dbPath = Paths.DbPath;
         private Label labelProgress;
 
         private DateTimePicker dtArchiveTo;

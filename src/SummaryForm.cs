@@ -19,10 +19,10 @@ namespace ChestMaster
         private DataGridView grid;
         private DateTimePicker dtFrom, dtTo;
         /// <summary>
-        /// This path is relative to the process working directory, while the JSON and serial files
-        /// use Application.StartupPath.
+        /// Settings/chests.db beside the program, as the JSON and serial files, whatever the
+        /// working directory.
         /// </summary>
-        private readonly string dbPath = "Settings/chests.db";
+        private readonly string dbPath = Models.Paths.DbPath;
         private readonly Dictionary<string, string> categories = new();
         private ToolStripStatusLabel statusInfo;
 

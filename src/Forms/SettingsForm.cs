@@ -211,9 +211,9 @@ namespace ChestMaster.Forms
         {
             try
             {
-                // A relative path, so it resolves against the process's current directory. The
-                // program settings tab instead builds its paths from the executable folder.
-                string path = "Settings/gift_conditions.json";
+                // Settings/gift_conditions.json beside the program, whatever the current directory,
+                // where GiftCondition reads it too.
+                string path = Path.Combine(Paths.SettingsDir, "gift_conditions.json");
                 if (File.Exists(path))
                 {
                     string json = File.ReadAllText(path);
@@ -259,11 +259,11 @@ namespace ChestMaster.Forms
                     MessageBox.Show(L.S("Файл не найден на сервере."), L.S("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                Directory.CreateDirectory("Settings");
+                Directory.CreateDirectory(Paths.SettingsDir);
                 // The downloaded text is written to disk before it is parsed. If deserialisation
                 // below throws, the local file already holds the server text and the grids keep
                 // their previous contents.
-                File.WriteAllText("Settings/gift_conditions.json", json);
+                File.WriteAllText(Path.Combine(Paths.SettingsDir, "gift_conditions.json"), json);
                 _currentConditions = JsonSerializer.Deserialize<GiftConditions>(json);
                 DisplayGiftConditions(_currentConditions);
                 lblStatus.Text = L.S("Файл загружен с сервера");
@@ -291,7 +291,7 @@ namespace ChestMaster.Forms
             }
             // Uploads the file on disk, not the grid contents. Unsaved grid edits are not sent
             // until "Save locally" has been pressed.
-            string path = "Settings/gift_conditions.json";
+            string path = Path.Combine(Paths.SettingsDir, "gift_conditions.json");
             if (!File.Exists(path))
             {
                 MessageBox.Show(L.S("Локальный файл Settings/gift_conditions.json не найден."), L.S("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -463,10 +463,10 @@ namespace ChestMaster.Forms
             var output = new { Period = periodList, levels = levelsList, giftMetadata = metadataList };
             try
             {
-                Directory.CreateDirectory("Settings");
+                Directory.CreateDirectory(Paths.SettingsDir);
                 var jsonOptions = new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
                 string json = JsonSerializer.Serialize(output, jsonOptions);
-                File.WriteAllText("Settings/gift_conditions.json", json);
+                File.WriteAllText(Path.Combine(Paths.SettingsDir, "gift_conditions.json"), json);
                 lblStatus.Text = L.S("gift_conditions.json сохранён локально");
                 MessageBox.Show(L.S("Изменения сохранены в Settings/gift_conditions.json"), L.S("Сохранено"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
@@ -1096,7 +1096,7 @@ namespace ChestMaster.Forms
 
         private void LoadImageProcessingConfig()
         {
-            string configPath = Path.Combine("Settings", "color_replace.json");
+            string configPath = Paths.ColorReplacePath;
             if (!File.Exists(configPath))
             {
                 // Дефолтные параметры
@@ -1209,10 +1209,10 @@ namespace ChestMaster.Forms
 
             try
             {
-                Directory.CreateDirectory("Settings");
+                Directory.CreateDirectory(Paths.SettingsDir);
                 var jsonOptions = new JsonSerializerOptions { WriteIndented = true };
                 string json = JsonSerializer.Serialize(configDict, jsonOptions);
-                string path = Path.Combine("Settings", "color_replace.json");
+                string path = Paths.ColorReplacePath;
                 File.WriteAllText(path, json);
 
                 lblStatus.Text = "Настройки обработки изображения сохранены.";

@@ -22,6 +22,7 @@ namespace ChestMaster.Tests
                 Db.Exec("INSERT INTO synonyms_local (avtor_false, avtor, clan_id, gos) VALUES (@p0, @p1, 0, 0)", "ALEKS", "ALEX");
                 Db.Chest("player_chests", "ALEX", Today, "Склеп_15", 2, 0);
                 Db.Chest("player_chests_archive", "BORIS", "2026-01-01", "Склеп_15", 4, 0);
+                Ui.StartElsewhere();
 
                 var form = new DatabaseManagerForm();
 

@@ -72,6 +72,8 @@ namespace ChestMaster.Tests
             Ui.Run(ui =>
             {
                 Ui.FreshSettings();
+                var file = Path.Combine(Paths.SettingsDir, "gift_conditions.json");
+                Ui.StartElsewhere();
                 var form = Open(ui);
                 var page = Tab(form, "tabPageChestsPoints");
                 var levels = (DataGridView)Ui.Field(form, "_levelsGrid");
@@ -89,7 +91,7 @@ namespace ChestMaster.Tests
                 Ui.Click(page, "- Уровень");
                 Ui.Click(page, "Сохранить локально");
                 Assert.Equal("Изменения сохранены в Settings/gift_conditions.json", ui.Boxes.Last());
-                var saved = JsonSerializer.Deserialize<GiftConditions>(File.ReadAllText("Settings/gift_conditions.json"));
+                var saved = JsonSerializer.Deserialize<GiftConditions>(File.ReadAllText(file));
                 Assert.Equal(new[] { "2", "3" }, saved.levels.Select(l => l.level));
                 Assert.Equal(7, saved.giftMetadata[0].Cost);
                 Assert.Equal("Новая_категория|Лес,Поле", saved.giftMetadata[3].Category + "|" + string.Join(",", saved.giftMetadata[3].Values));
@@ -103,11 +105,11 @@ namespace ChestMaster.Tests
                 ui.Box("Файл не найден на сервере.");
                 Ui.Click(page, "Выгрузить на сервер");
                 ui.Box("Файл gift_conditions.json успешно отправлен.");
-                var uploaded = File.ReadAllText("Settings/gift_conditions.json");
-                File.WriteAllText("Settings/gift_conditions.json", "{}");
+                var uploaded = File.ReadAllText(file);
+                File.WriteAllText(file, "{}");
                 Ui.Click(page, "Загрузить с сервера");
                 ui.Box("Файл gift_conditions.json успешно обновлён.");
-                Assert.Equal(uploaded, File.ReadAllText("Settings/gift_conditions.json"));
+                Assert.Equal(uploaded, File.ReadAllText(file));
                 Assert.Equal(4, categories.Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
             });
         }

@@ -52,6 +52,7 @@ namespace ChestMaster.Tests
                 Db.Log("Сундук Склепа", "BORIS", "Склеп", 15, "2026-01-07 00:00:00");
                 WithReportSettings("TEST-SERIAL-1", () =>
                 {
+                    Ui.StartElsewhere();
                     var form = new SummaryForm();
                     Ui.Call(form, "LoadCategories");
                     Ui.Call(form, "InitializeUI", new object[] { null });

@@ -112,6 +112,10 @@ namespace ChestMaster.Tests
             Form1.EnsureDatabase();
         }
 
+        /// <summary>A new empty working directory, as a start through a shortcut may give.</summary>
+        public static void StartElsewhere() =>
+            Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName);
+
         public void WaitFor(Func<bool> done, int seconds = 30)
         {
             var clock = Stopwatch.StartNew();
