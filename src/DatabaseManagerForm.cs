@@ -909,12 +909,17 @@ namespace ChestMaster
 
                     // ключ: автор_реальный + дата + тип + клан
                     var map = new Dictionary<(string avtor, string date, string type, int clan), (int sum, int gos, string lastBatch)>();
+                    // Rows merged under another name, and rows already deleted, stay in the copy as
+                    // deleted rows, so that saving removes them from the database.
+                    var gone = new List<DataRow>();
 
                     foreach (DataRow row in summary.Rows)
                     {
+                        if (row.RowState == DataRowState.Deleted) { gone.Add(row); continue; }
                         string avtorOrig = row["avtor"]?.ToString() ?? "";
                         // A row keeps its own name when no synonym maps it.
                         string avtor = synDict.TryGetValue(avtorOrig, out var mapped) ? mapped : avtorOrig;
+                        if (avtor != avtorOrig) gone.Add(row);
 
                         string date = row["date"]?.ToString() ?? "";
                         string type = row["chest_type"]?.ToString() ?? "";
@@ -949,6 +954,12 @@ namespace ChestMaster
                     // Rows become Unchanged, so Save treats every one of them as an upsert of its
                     // current values.
                     aggregated.AcceptChanges(); // отображение «как есть» без пометок модификаций
+                    foreach (var row in gone)
+                    {
+                        aggregated.ImportRow(row);
+                        var copy = aggregated.Rows[aggregated.Rows.Count - 1];
+                        if (copy.RowState != DataRowState.Deleted) copy.Delete();
+                    }
                     gridSummary.DataSource = aggregated;
                     gridSummary.Refresh();
                 }

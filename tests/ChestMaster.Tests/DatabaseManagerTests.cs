@@ -139,8 +139,12 @@ namespace ChestMaster.Tests
                     Db.Rows("SELECT avtor_false, avtor, clan_id, gos FROM synonyms_local ORDER BY avtor_false"));
                 Assert.Equal("ALEX", Table(form, "gridLogs").Rows[0]["GIFTAUTHOR"]);
                 var summary = Table(form, "gridSummary");
-                Assert.Equal(1, summary.Rows.Count);
                 Assert.Equal("ALEX|5", summary.Rows[0]["avtor"] + "|" + summary.Rows[0]["value"]);
+
+                // Saved, the merged sum replaces both rows, so a new load does not add ALEKS again.
+                Ui.Click(Grid(form, "gridSummary").Parent, "Сохранить изменения");
+                Assert.Equal(1, summary.Rows.Count);
+                Assert.Equal(new[] { "ALEX|5" }, Db.Rows("SELECT avtor, value FROM player_chests"));
             });
         }
 
