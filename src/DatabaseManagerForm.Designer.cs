@@ -123,7 +123,7 @@ namespace ChestMaster
             tabControl.TabPages.Add(tabLogs);
 
             // События
-            btnMove.Click += (s, e) => { SyncLogsToSummary(); ApplySynonyms(); };
+            btnMove.Click += (s, e) => { btnMove.Enabled = false; try { SyncLogsToSummary(); ApplySynonyms(); } finally { btnMove.Enabled = true; } };
             btnSave.Click += (s, e) => SaveGridToDatabase(gridLogs, "gift_log_local");
             btnClearLogs.Click += (s, e) => ClearLogsTable();
         }
@@ -270,7 +270,7 @@ namespace ChestMaster
                             {
                                 while (reader.Read())
                                 {
-                                    string user = reader["GIFTAUTHOR"]?.ToString() ?? "Unknown";
+                                    string user = reader["GIFTAUTHOR"] as string ?? "Unknown";
                                     string type = reader["GIFTTYPE"]?.ToString() ?? "";
                                     string source = reader["GIFTSOURCE"]?.ToString() ?? "";
                                     int level = GetIntValue(reader["GIFTLVL"]);
@@ -468,9 +468,9 @@ namespace ChestMaster
                 try
                 {
                     int days = ReadUploadDaysCountOrDefault();
-                    var client = new HttpClient();
+                    using var client = new HttpClient();
                     var url = $"https://api.chests.example/api/chests.php?action=get_chests&clanId={Form1.CurrentClan.Id}&days={days}";
-                    var response = await client.GetAsync(url);
+                    using var response = await client.GetAsync(url);
                     if (!response.IsSuccessStatusCode)
                     {
                         MessageBox.Show($"Ошибка HTTP: {response.StatusCode}", L.S("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -542,7 +542,7 @@ namespace ChestMaster
                         value = GetIntValue(row["value"]),
                         clanId = Form1.CurrentClan.Id,
                         gos = Form1.CurrentClan.GOS,
-                        batch_id = row["batch_id"]?.ToString()?.Trim() ?? currentBatchId
+                        batch_id = string.IsNullOrWhiteSpace(row["batch_id"]?.ToString()) ? currentBatchId : row["batch_id"].ToString().Trim()
                     });
                 }
 
@@ -554,9 +554,9 @@ namespace ChestMaster
 
                 try
                 {
-                    var client = new HttpClient();
+                    using var client = new HttpClient();
                     var payload = new StringContent(System.Text.Json.JsonSerializer.Serialize(chests, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }), System.Text.Encoding.UTF8, "application/json");
-                    var response = await client.PostAsync("https://api.chests.example/api/chests.php", payload);
+                    using var response = await client.PostAsync("https://api.chests.example/api/chests.php", payload);
 
                     if (response.IsSuccessStatusCode)
                     {
@@ -992,9 +992,9 @@ namespace ChestMaster
 
             try
             {
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 var content = new StringContent(System.Text.Json.JsonSerializer.Serialize(chests, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8, "application/json");
-                var response = await client.PostAsync("https://api.chests.example/api/chests.php", content);
+                using var response = await client.PostAsync("https://api.chests.example/api/chests.php", content);
 
                 return response.IsSuccessStatusCode;
             }

@@ -236,9 +236,9 @@ namespace ChestMaster.Forms
 
         private async Task DownloadGiftConditionsAsync()
         {
-            // Rejects a clan whose Id is zero or negative, which includes the local placeholder
-            // clan with Id 0 created when the server returns no clans.
-            if (SelectedClan?.Id <= 0)
+            // Rejects no clan, or a clan whose Id is zero or negative, which includes the local
+            // placeholder clan with Id 0 created when the server returns no clans.
+            if (SelectedClan == null || SelectedClan.Id <= 0)
             {
                 MessageBox.Show(L.S("Выберите клан."), L.S("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -259,12 +259,11 @@ namespace ChestMaster.Forms
                     MessageBox.Show(L.S("Файл не найден на сервере."), L.S("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                Directory.CreateDirectory(Paths.SettingsDir);
-                // The downloaded text is written to disk before it is parsed. If deserialisation
-                // below throws, the local file already holds the server text and the grids keep
-                // their previous contents.
-                File.WriteAllText(Path.Combine(Paths.SettingsDir, "gift_conditions.json"), json);
+                // The downloaded text is parsed before it is written to disk. If deserialisation
+                // throws, the local file and the grids keep their previous contents.
                 _currentConditions = JsonSerializer.Deserialize<GiftConditions>(json);
+                Directory.CreateDirectory(Paths.SettingsDir);
+                File.WriteAllText(Path.Combine(Paths.SettingsDir, "gift_conditions.json"), json);
                 DisplayGiftConditions(_currentConditions);
                 lblStatus.Text = L.S("Файл загружен с сервера");
                 MessageBox.Show(L.S("Файл gift_conditions.json успешно обновлён."), L.S("Успех"), MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -284,7 +283,7 @@ namespace ChestMaster.Forms
 
         private async Task UploadGiftConditionsAsync()
         {
-            if (SelectedClan?.Id <= 0)
+            if (SelectedClan == null || SelectedClan.Id <= 0)
             {
                 MessageBox.Show(L.S("Выберите клан."), L.S("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
