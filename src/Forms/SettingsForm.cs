@@ -1128,7 +1128,7 @@ namespace ChestMaster.Forms
                     ? blur.GetInt32() : 0;
                 // A value outside the range is clamped. For example, 25 becomes 10 and -3 becomes
                 // 0.
-                numBlur.Value = (decimal)Math.Min(Math.Max(blurInt, 0), 10);
+                numBlur.Value = Math.Min(Math.Max(blurInt, 0), 10);
 
                 // When the key is missing, sharpening falls back to 0.0. The 0.2 default is used
                 // only when the whole file is absent.

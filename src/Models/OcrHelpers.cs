@@ -249,8 +249,7 @@ namespace ChestMaster.Models
             if (!match.Success)
                 return input.Trim();
 
-            var source = match.Groups["giftSource"].Value.Trim();
-            return source;
+            return match.Groups["giftSource"].Value.Trim();
         }
     }
 }

@@ -59,7 +59,7 @@ namespace ChestMaster.Services
                     return clans;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return new List<ClanData>();
@@ -102,7 +102,7 @@ namespace ChestMaster.Services
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return new List<PlayerChest>();
@@ -170,10 +170,9 @@ namespace ChestMaster.Services
                 var response = await client.PostAsync(BaseUrlClans, content);
                 if (response.IsSuccessStatusCode)
                     return true;
-                var error = await response.Content.ReadAsStringAsync();
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -193,7 +192,7 @@ namespace ChestMaster.Services
                 else
                     return null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -214,13 +213,9 @@ namespace ChestMaster.Services
                 };
                 var urlencoded = new FormUrlEncodedContent(values);
                 var response = await client.PostAsync("https://chest-tracker.example/api/upload_json.php", urlencoded);
-                if (!response.IsSuccessStatusCode)
-                {
-                    var error = await response.Content.ReadAsStringAsync();
-                }
                 return response.IsSuccessStatusCode;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }

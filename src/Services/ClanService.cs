@@ -14,7 +14,7 @@ namespace ChestMaster.Services
             {
                 // Any non-2xx status throws, so reaching the return means success. This call
                 // blocks for up to the 5-second timeout.
-                string result = client.GetStringAsync("http://clients3.google.com/generate_204").Result;
+                _ = client.GetStringAsync("http://clients3.google.com/generate_204").Result;
                 return true;
             }
             catch
