@@ -1166,7 +1166,7 @@ namespace ChestMaster
                     SaveGridToDatabase(gridSynonyms, "synonyms_local");
 
                     var serverHashSet = await SynonymService.GetServerSynonymsHashAsync(Form1.CurrentClan.Id);
-                    var localSynonyms2 = new List<SynonymService.Synonym>();
+                    var localSynonyms = new List<SynonymService.Synonym>();
 
                     // Читаем локальные синонимы из БД
                     using (var conn = new SqliteConnection($"Data Source={dbPath};"))
@@ -1176,7 +1176,7 @@ namespace ChestMaster
                         using var r = cmd.ExecuteReader();
                         while (r.Read())
                         {
-                            localSynonyms2.Add(new SynonymService.Synonym
+                            localSynonyms.Add(new SynonymService.Synonym
                             {
                                 FalseName = r["avtor_false"].ToString(),
                                 TrueName = r["avtor"].ToString(),
@@ -1186,7 +1186,7 @@ namespace ChestMaster
 
                     var newSynonyms = new List<SynonymService.Synonym>();
 
-                    foreach (var local in localSynonyms2)
+                    foreach (var local in localSynonyms)
                     {
                         string key = $"{local.FalseName}|{local.TrueName}";
                         if (!serverHashSet.Contains(key))
