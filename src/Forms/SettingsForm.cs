@@ -213,7 +213,7 @@ namespace ChestMaster.Forms
             {
                 // Settings/gift_conditions.json beside the program, whatever the current directory,
                 // where GiftCondition reads it too.
-                string path = Path.Combine(Paths.SettingsDir, "gift_conditions.json");
+                string path = Paths.GiftConditionsPath;
                 if (File.Exists(path))
                 {
                     string json = File.ReadAllText(path);
@@ -263,7 +263,7 @@ namespace ChestMaster.Forms
                 // throws, the local file and the grids keep their previous contents.
                 _currentConditions = JsonSerializer.Deserialize<GiftConditions>(json);
                 Directory.CreateDirectory(Paths.SettingsDir);
-                File.WriteAllText(Path.Combine(Paths.SettingsDir, "gift_conditions.json"), json);
+                File.WriteAllText(Paths.GiftConditionsPath, json);
                 DisplayGiftConditions(_currentConditions);
                 lblStatus.Text = L.S("Файл загружен с сервера");
                 MessageBox.Show(L.S("Файл gift_conditions.json успешно обновлён."), L.S("Успех"), MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -290,7 +290,7 @@ namespace ChestMaster.Forms
             }
             // Uploads the file on disk, not the grid contents. Unsaved grid edits are not sent
             // until "Save locally" has been pressed.
-            string path = Path.Combine(Paths.SettingsDir, "gift_conditions.json");
+            string path = Paths.GiftConditionsPath;
             if (!File.Exists(path))
             {
                 MessageBox.Show(L.S("Локальный файл Settings/gift_conditions.json не найден."), L.S("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -465,7 +465,7 @@ namespace ChestMaster.Forms
                 Directory.CreateDirectory(Paths.SettingsDir);
                 var jsonOptions = new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
                 string json = JsonSerializer.Serialize(output, jsonOptions);
-                File.WriteAllText(Path.Combine(Paths.SettingsDir, "gift_conditions.json"), json);
+                File.WriteAllText(Paths.GiftConditionsPath, json);
                 lblStatus.Text = L.S("gift_conditions.json сохранён локально");
                 MessageBox.Show(L.S("Изменения сохранены в Settings/gift_conditions.json"), L.S("Сохранено"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

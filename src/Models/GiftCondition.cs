@@ -44,7 +44,7 @@ namespace ChestMaster.Models
 
         private static void LoadRules()
         {
-            string filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings", "gift_conditions.json");
+            string filePath = Paths.GiftConditionsPath;
 
             try
             {

@@ -26,6 +26,8 @@ namespace ChestMaster.Models
 
         public static string ColorReplacePath => Path.Combine(SettingsDir, "color_replace.json");
 
+        public static string GiftConditionsPath => Path.Combine(SettingsDir, "gift_conditions.json");
+
         // tessdata
         public static string TessdataPath => Path.Combine(BaseDir, "tessdata");
 

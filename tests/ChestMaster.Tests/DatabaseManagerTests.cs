@@ -41,7 +41,7 @@ namespace ChestMaster.Tests
             {
                 Ui.FreshSettings();
                 // As the chests tab saves them: rules without a level get "Level": 0 (any level).
-                var conditions = Path.Combine(Paths.SettingsDir, "gift_conditions.json");
+                var conditions = Paths.GiftConditionsPath;
                 File.WriteAllText(conditions, JsonSerializer.Serialize(JsonSerializer.Deserialize<GiftConditions>(File.ReadAllText(conditions))));
                 typeof(GiftCondition).GetMethod("LoadRules", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
                 Form1.CurrentClan = new ClanData { Id = 7, GOS = 3 };

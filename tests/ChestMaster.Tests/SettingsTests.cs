@@ -72,7 +72,7 @@ namespace ChestMaster.Tests
             Ui.Run(ui =>
             {
                 Ui.FreshSettings();
-                var file = Path.Combine(Paths.SettingsDir, "gift_conditions.json");
+                var file = Paths.GiftConditionsPath;
                 Ui.StartElsewhere();
                 var form = Open(ui);
                 var page = Tab(form, "tabPageChestsPoints");

@@ -12,7 +12,7 @@ namespace ChestMaster.Tests
         private static void WithReportSettings(string? serial, Action test)
         {
             Directory.CreateDirectory(ReportSettings);
-            File.Copy(Path.Combine(Paths.SettingsDir, "gift_conditions.json"), Path.Combine(ReportSettings, "gift_conditions.json"), true);
+            File.Copy(Paths.GiftConditionsPath, Path.Combine(ReportSettings, "gift_conditions.json"), true);
             if (serial != null) File.WriteAllText(Path.Combine(ReportSettings, "serial.txt"), serial);
             try { test(); }
             finally { Directory.Delete(ReportSettings, true); }
