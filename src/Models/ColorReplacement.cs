@@ -123,7 +123,7 @@ namespace ChestMaster.Models
                 var c = Color.FromArgb(pixels[i]);
                 foreach (var g in groups)
                 {
-                    if (g.From.Any(f => Math.Abs(f.R - c.R) <= tolerance && Math.Abs(f.G - c.G) <= tolerance && Math.Abs(f.B - c.B) <= tolerance))
+                    if (g.From.Any(f => Near(f, c, tolerance)))
                     {
                         pixels[i] = Color.FromArgb(c.A, g.To).ToArgb();
                         break;
@@ -131,6 +131,10 @@ namespace ChestMaster.Models
                 }
             }
         }
+
+        /// <summary>Every channel of a lies within tolerance (0–255) of b's; alpha is not compared.</summary>
+        internal static bool Near(Color a, Color b, int tolerance) =>
+            Math.Abs(a.R - b.R) <= tolerance && Math.Abs(a.G - b.G) <= tolerance && Math.Abs(a.B - b.B) <= tolerance;
 
         private static int[] BoxBlur(int[] src, int w, int h, int radius)
         {

@@ -103,7 +103,7 @@ namespace ChestMaster.Tests
         {
             Directory.SetCurrentDirectory(Paths.BaseDir);
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            var conditions = Path.Combine(Paths.SettingsDir, "gift_conditions.json");
+            var conditions = Paths.GiftConditionsPath;
             shippedConditions ??= File.ReadAllText(conditions);
             foreach (var file in Directory.GetFiles(Paths.SettingsDir)) File.Delete(file);
             File.WriteAllText(conditions, shippedConditions);
@@ -181,8 +181,7 @@ namespace ChestMaster.Tests
         public static object Call(object target, string name, params object[] args)
         {
             var m = target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            var result = m.Invoke(target, args);
-            return result;
+            return m.Invoke(target, args);
         }
 
         public static IEnumerable<Control> All(Control root)
